@@ -2,6 +2,9 @@ using System.Text.Json;
 
 namespace ParkingNvr;
 
+/// <summary>엣지앱 설정의 카메라 한 대(이름, RTSP 주소, RTSP 사용 여부).</summary>
+public sealed record EdgeCamera(string Name, string RtspUrl, bool RtspEnabled);
+
 /// <summary>엣지앱(ParkingCapture)의 config.json에서 RTSP 카메라를 읽어온다(읽기 전용).</summary>
 public static class EdgeImport
 {

@@ -559,7 +559,7 @@ public class MainForm : Form
 
     // ---------- 유틸 ----------
 
-    private static string Sanitize(string s)
+    internal static string Sanitize(string s)
     {
         // Invalid filename characters become '_'; a name that is empty after trimming falls back
         // to "cam".

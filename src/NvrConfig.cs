@@ -20,6 +20,50 @@ public static class Json
     };
 }
 
+/// <summary>
+/// 설정 파일(config.json) 읽기·쓰기. GUI와 서비스가 같은 폴더(ProgramData\ParkingNvr)를 함께 쓴다.
+/// </summary>
+public static class ConfigStore
+{
+    public static string Dir { get; } =
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ParkingNvr");
+
+    private static string FilePath => Path.Combine(Dir, "config.json");
+
+    /// <summary>파일이 없거나 읽을 수 없으면 기본값.</summary>
+    public static NvrConfig Load()
+    {
+        try
+        {
+            if (File.Exists(FilePath))
+                return JsonSerializer.Deserialize<NvrConfig>(File.ReadAllText(FilePath), Json.Opts) ?? new NvrConfig();
+        }
+        catch (Exception e) { FileLog.Write("설정 읽기 실패(기본값 사용): " + e.Message); }
+        return new NvrConfig();
+    }
+
+    public static void Save(NvrConfig cfg)
+    {
+        Directory.CreateDirectory(Dir);
+        File.WriteAllText(FilePath, JsonSerializer.Serialize(cfg, Json.Opts));
+    }
+}
+
+/// <summary>분할 파일 형식(설정 화면의 형식 콤보 순서).</summary>
+public enum SegmentContainer { Mp4, Mkv, Ts }
+
+/// <summary>녹화할 카메라 한 대.</summary>
+public sealed class NvrCamera
+{
+    /// <summary>로컬 ID — 처음 만들 때 한 번 정해 설정에 저장된다(녹화기·하트비트 대조용).</summary>
+    public string Id { get; set; } = Guid.NewGuid().ToString("N");
+    public string Name { get; set; } = "";
+    public string RtspUrl { get; set; } = "";
+    public bool Enabled { get; set; } = true;
+    /// <summary>서버 카메라 ID(서버에서 가져온 카메라만 0보다 크다).</summary>
+    public long ServerCameraId { get; set; }
+}
+
 /// <summary>NVR 설정 — 등록·자동시작·녹화 설정.</summary>
 public sealed class NvrConfig
 {
