@@ -27,12 +27,14 @@ public static class Theme
         if (root is DateTimePicker) return;
         root.BackColor = root is TextBoxBase or ListControl or ListView or NumericUpDown ? Panel : Back;
         root.ForeColor = Fore;
+        // 배율 조정으로 글자보다 낮아진 버튼·라벨은 글자가 아예 그려지지 않으므로 글자 높이만큼은 둔다
+        if (root is Label { AutoSize: false }) root.MinimumSize = new Size(0, root.Font.Height + 2);
         if (root is Button b)
         {
             b.FlatStyle = FlatStyle.Flat;
             b.FlatAppearance.BorderColor = Border;
             b.BackColor = Panel;
-            b.MinimumSize = new Size(0, b.Font.Height + 10);   // 글자가 들어갈 높이(낮으면 글자가 그려지지 않는다)
+            b.MinimumSize = new Size(0, b.Font.Height + 10);
         }
         foreach (Control c in root.Controls) Apply(c);
     }
