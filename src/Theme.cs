@@ -5,10 +5,10 @@ namespace ParkingNvr;
 /// <summary>어두운 화면 테마 — 폼·컨트롤·트레이 메뉴를 한 팔레트로 칠한다.</summary>
 public static class Theme
 {
-    public static readonly Color Back = Color.FromArgb(32, 32, 36);
-    public static readonly Color Panel = Color.FromArgb(45, 45, 50);
-    public static readonly Color Fore = Color.FromArgb(230, 230, 230);
-    public static readonly Color Border = Color.FromArgb(80, 80, 88);
+    private static readonly Color Back = Color.FromArgb(32, 32, 36);
+    private static readonly Color Panel = Color.FromArgb(45, 45, 50);
+    private static readonly Color Fore = Color.FromArgb(230, 230, 230);
+    private static readonly Color Border = Color.FromArgb(80, 80, 88);
 
     [DllImport("uxtheme.dll", EntryPoint = "#135")]
     private static extern int SetPreferredAppMode(int mode);
