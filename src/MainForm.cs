@@ -461,7 +461,7 @@ public class MainForm : Form
         _tray.DoubleClick += (_, _) => ShowFromTray();
     }
 
-    private static string AppVersion()
+    internal static string AppVersion()
     {
         var v = Application.ProductVersion ?? "";
         // Drops everything from '+', e.g. "1.2.3+abc123" becomes "1.2.3".

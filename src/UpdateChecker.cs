@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Reflection;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -19,16 +18,8 @@ public static class UpdateChecker
 {
     private static readonly HttpClient _http = new() { Timeout = TimeSpan.FromMinutes(10) };
 
-    /// <summary>이 프로그램의 버전(csproj의 Version, 빌드 해시 꼬리 제외).</summary>
-    public static string CurrentVersion
-    {
-        get
-        {
-            var v = typeof(UpdateChecker).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? "0.0.0";
-            var plus = v.IndexOf('+');
-            return plus >= 0 ? v[..plus] : v;
-        }
-    }
+    /// <summary>이 프로그램의 버전(csproj의 Version, 빌드 해시 꼬리 제외 — 제목 표시와 같은 값).</summary>
+    public static string CurrentVersion => MainForm.AppVersion();
 
     /// <summary>manifest의 버전이 현재보다 새로우면 그 정보, 아니면 null.</summary>
     public static async Task<UpdateInfo?> CheckAsync(string manifestUrl)

@@ -28,6 +28,9 @@ HEARTBEATS = {}  # camera id -> 마지막 보고 시각
 
 
 class Handler(BaseHTTPRequestHandler):
+    # 연결 재사용(keep-alive)을 제대로 알린다. HTTP/1.0 응답을 재사용하던 클라이언트가 닫힌 연결에서 실패했다.
+    protocol_version = "HTTP/1.1"
+
     def reply(self, code, obj):
         body = json.dumps(obj, ensure_ascii=False).encode("utf-8")
         self.send_response(code)
@@ -48,8 +51,9 @@ class Handler(BaseHTTPRequestHandler):
 
     def do_POST(self):
         path = urlparse(self.path).path
+        body = self.body()  # 401로 답할 때도 본문을 다 읽어야 이어지는 요청이 깨지지 않는다
         if path in ("/api/user/login", "/api/admin/login"):
-            form = {k: v[0] for k, v in parse_qs(self.body()).items()}
+            form = {k: v[0] for k, v in parse_qs(body).items()}
             kind = "admin" if path.startswith("/api/admin") else "user"
             acc = next((a for a in DATA["accounts"] if a["kind"] == kind and a["username"] == form.get("username")
                         and a["password"] == form.get("password")), None)
@@ -61,7 +65,7 @@ class Handler(BaseHTTPRequestHandler):
         acc = self.account()
         if acc is None:
             return self.reply(401, {"detail": "인증이 필요합니다."})
-        req = json.loads(self.body() or "{}")
+        req = json.loads(body or "{}")
         nvr_id, ids = req.get("nvr_id", ""), req.get("camera_ids", [])
         allowed = {c["id"] for c in self.mine(acc)}
         if path == "/api/nvr/claim":
