@@ -117,7 +117,7 @@ public sealed class NvrService : BackgroundService
         var path = await UpdateChecker.DownloadAsync(info);
         if (path == null) return;
         FileLog.Write("[update] 조용히 설치 실행(서비스 재시작됨): " + path);
-        UpdateChecker.LaunchInstaller(path, false);
+        UpdateChecker.LaunchInstaller(path, true);
     }
 
     private static DateTime ConfigMtime()
