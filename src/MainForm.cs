@@ -346,9 +346,13 @@ public class MainForm : Form
     private async void CheckUpdatesAsync(bool showUpToDate)
     {
         UpdateInfo? info;
-        // A failed check is treated the same as "no update available".
+        // A failed check is reported only when the user asked for it; the startup check stays quiet.
         try { info = await UpdateChecker.CheckAsync(_cfg.UpdateManifestUrl); }
-        catch { info = null; }
+        catch (Exception ex)
+        {
+            if (showUpToDate) MessageBox.Show("업데이트 확인 실패: " + ex.Message, "업데이트");
+            return;
+        }
         if (info is null)
         {
             if (showUpToDate) MessageBox.Show("최신 버전입니다. (현재 " + UpdateChecker.CurrentVersion + ")", "업데이트");

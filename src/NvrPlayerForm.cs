@@ -114,13 +114,14 @@ public partial class NvrPlayerForm : Form
     void ReloadSegments()
     {
         lstSegments.Items.Clear();
-        // Any index into the previous segment list is void once the list is rebuilt, so prev/next
-        // and resume start over.
-        _curIndex = -1;
+        // The index follows the playing segment into the rebuilt list, so prev/next, resume and
+        // continuous play go on from it; when it is not in the new list they start over.
+        string? playing = _curIndex >= 0 && _curIndex < _segments.Count ? _segments[_curIndex].Path : null;
         string? cam = cmbCamera.SelectedItem as string;
         _segments = cam == null
             ? new List<Recording>()
             : RecordingIndex.ForCameraDate(_cfg.StorageRoot, cam, dtpDate.Value.Date);
+        _curIndex = _segments.FindIndex(r => r.Path == playing);
         foreach (var r in _segments)
         {
             var item = new ListViewItem(r.Start.ToString("HH:mm:ss"));
@@ -160,8 +161,9 @@ public partial class NvrPlayerForm : Form
     void OnSegmentEnded()
     {
         // Runs on the UI thread through BeginInvoke. With continuous play off, or after the last
-        // segment, the button only returns to its play state.
-        if (chkContinuous.Checked && _curIndex + 1 < _segments.Count)
+        // segment, or when the list no longer holds the ended one, the button only returns to its
+        // play state.
+        if (chkContinuous.Checked && _curIndex >= 0 && _curIndex + 1 < _segments.Count)
             PlaySegment(_curIndex + 1);
         else
             btnPlay.Text = "▶ 재생";
@@ -244,8 +246,11 @@ public partial class NvrPlayerForm : Form
             Directory.CreateDirectory(dir);
             // Second-resolution names: two snapshots in the same second target the same file.
             string path = Path.Combine(dir, $"snap_{DateTime.Now:yyyyMMdd_HHmmss}.png");
-            _player.TakeSnapshot(0, path, 0, 0);
-            MessageBox.Show("스냅샷 저장됨:\n" + path, "스냅샷");
+            // The player reports failure (e.g. no video output) by its return value, not by throwing.
+            if (_player.TakeSnapshot(0, path, 0, 0))
+                MessageBox.Show("스냅샷 저장됨:\n" + path, "스냅샷");
+            else
+                MessageBox.Show("스냅샷을 저장하지 못했습니다.", "스냅샷");
         }
         catch (Exception ex)
         {
