@@ -31,7 +31,7 @@ public partial class NvrPlayerForm
     private System.Windows.Forms.Label lblSpeed;
     private System.Windows.Forms.ComboBox cmbSpeed;
     private System.Windows.Forms.Label lblTime;
-    private System.Windows.Forms.Panel panel1;
+    private System.Windows.Forms.Panel seekBox;
 
     private void InitializeComponent()
     {
@@ -49,7 +49,7 @@ public partial class NvrPlayerForm
         centerPanel = new Panel();
         panelVideo = new Panel();
         panelControls = new Panel();
-        panel1 = new Panel();
+        seekBox = new Panel();
         leftBox = new Panel();
         btnPrev = new Button();
         btnPlay = new Button();
@@ -65,7 +65,7 @@ public partial class NvrPlayerForm
         leftPanel.SuspendLayout();
         centerPanel.SuspendLayout();
         panelControls.SuspendLayout();
-        panel1.SuspendLayout();
+        seekBox.SuspendLayout();
         leftBox.SuspendLayout();
         rightBox.SuspendLayout();
         ((System.ComponentModel.ISupportInitialize)trkSeek).BeginInit();
@@ -194,7 +194,7 @@ public partial class NvrPlayerForm
         // 
         // panelControls
         // 
-        panelControls.Controls.Add(panel1);
+        panelControls.Controls.Add(seekBox);
         panelControls.Controls.Add(leftBox);
         panelControls.Controls.Add(rightBox);
         panelControls.Dock = DockStyle.Bottom;
@@ -203,15 +203,15 @@ public partial class NvrPlayerForm
         panelControls.Size = new Size(1232, 60);
         panelControls.TabIndex = 1;
         // 
-        // panel1
+        // seekBox
         // 
-        panel1.Controls.Add(trkSeek);
-        panel1.Dock = DockStyle.Fill;
-        panel1.Location = new Point(282, 0);
-        panel1.Name = "panel1";
-        panel1.Padding = new Padding(0, 15, 0, 0);
-        panel1.Size = new Size(404, 60);
-        panel1.TabIndex = 3;
+        seekBox.Controls.Add(trkSeek);
+        seekBox.Dock = DockStyle.Fill;
+        seekBox.Location = new Point(282, 0);
+        seekBox.Name = "seekBox";
+        seekBox.Padding = new Padding(0, 15, 0, 0);
+        seekBox.Size = new Size(404, 60);
+        seekBox.TabIndex = 3;
         // 
         // leftBox
         // 
@@ -342,8 +342,8 @@ public partial class NvrPlayerForm
         leftPanel.ResumeLayout(false);
         centerPanel.ResumeLayout(false);
         panelControls.ResumeLayout(false);
-        panel1.ResumeLayout(false);
-        panel1.PerformLayout();
+        seekBox.ResumeLayout(false);
+        seekBox.PerformLayout();
         leftBox.ResumeLayout(false);
         rightBox.ResumeLayout(false);
         rightBox.PerformLayout();
