@@ -431,7 +431,7 @@ public class MainForm : Form
             // Runs off the UI thread; the busy flag is cleared only after the cache and timestamp
             // are set, so at most one size scan runs at a time and the label shows the last
             // finished result until the next one completes.
-            Task.Run(() => { var sz = StorageInfo.DirSize(root); _recSizeCache = sz; _recSizeAt = DateTime.UtcNow; _recSizeBusy = false; });
+            Task.Run(() => { _recSizeCache = StorageInfo.DirSize(root); _recSizeAt = DateTime.UtcNow; _recSizeBusy = false; });
         }
         var drive = Path.GetPathRoot(_cfg.StorageRoot) ?? "";
         lblUsage.Text = total > 0
