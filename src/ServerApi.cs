@@ -59,7 +59,7 @@ public sealed class NvrServerClient
     /// within 30 seconds.
     /// </summary>
     private static readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(30) };
-    private static readonly JsonSerializerOptions J = new() { PropertyNameCaseInsensitive = true };
+    private static readonly JsonSerializerOptions JsonOpts = new() { PropertyNameCaseInsensitive = true };
 
     public async Task<string> LoginAsync(string baseUrl, string kind, string id, string pw)
     {
@@ -93,14 +93,14 @@ public sealed class NvrServerClient
         using var resp = await _http.SendAsync(r);
         var body = await Check(resp, "카메라 목록 불러오기");
         // A literal "null" body yields an empty list rather than null.
-        return JsonSerializer.Deserialize<List<ServerCameraDto>>(body, J) ?? new();
+        return JsonSerializer.Deserialize<List<ServerCameraDto>>(body, JsonOpts) ?? new();
     }
 
     public async Task<ClaimResultDto> ClaimAsync(string baseUrl, string token, string nvrId, string label, IEnumerable<long> ids)
     {
         var body = await PostJson(baseUrl, "/api/nvr/claim", token,
             new { nvr_id = nvrId, nvr_label = label, camera_ids = ids.ToArray() }, "카메라 등록");
-        return JsonSerializer.Deserialize<ClaimResultDto>(body, J) ?? new();
+        return JsonSerializer.Deserialize<ClaimResultDto>(body, JsonOpts) ?? new();
     }
 
     /// <summary>
@@ -154,7 +154,7 @@ public sealed class NvrServerClient
 public sealed class ServerSession
 {
     private readonly NvrConfig _cfg;
-    private readonly NvrServerClient _c = new();
+    private readonly NvrServerClient _client = new();
     private string? _token;
 
     public ServerSession(NvrConfig cfg) => _cfg = cfg;
@@ -167,7 +167,7 @@ public sealed class ServerSession
 
     public async Task LoginAsync(string kind, string id, string pw)
     {
-        _token = await _c.LoginAsync(_cfg.ServerBaseUrl, kind, id, pw);
+        _token = await _client.LoginAsync(_cfg.ServerBaseUrl, kind, id, pw);
         _cfg.AuthKind = kind; _cfg.AuthId = id;
         // The password is stored encrypted so the service can sign in again after the token is
         // lost or expires.
@@ -194,7 +194,7 @@ public sealed class ServerSession
         // Secrets.Unprotect returning empty means the stored password cannot be recovered in this
         // context, so signing in again is impossible.
         if (string.IsNullOrEmpty(pw)) throw new Exception("저장된 자격을 복호화할 수 없습니다(다른 계정/서비스).");
-        _token = await _c.LoginAsync(_cfg.ServerBaseUrl, _cfg.AuthKind, _cfg.AuthId, pw);
+        _token = await _client.LoginAsync(_cfg.ServerBaseUrl, _cfg.AuthKind, _cfg.AuthId, pw);
         return _token;
     }
 
@@ -215,14 +215,14 @@ public sealed class ServerSession
     }
 
     public Task<List<ServerCameraDto>> GetCamerasAsync() =>
-        Retry(t => _c.GetCamerasAsync(_cfg.ServerBaseUrl, t, _cfg.NvrId));
+        Retry(t => _client.GetCamerasAsync(_cfg.ServerBaseUrl, t, _cfg.NvrId));
 
     public Task<ClaimResultDto> ClaimAsync(IEnumerable<long> ids) =>
-        Retry(t => _c.ClaimAsync(_cfg.ServerBaseUrl, t, _cfg.NvrId, _cfg.NvrLabel, ids));
+        Retry(t => _client.ClaimAsync(_cfg.ServerBaseUrl, t, _cfg.NvrId, _cfg.NvrLabel, ids));
 
     public Task ReleaseAsync(IEnumerable<long> ids) =>
-        Retry<object?>(async t => { await _c.ReleaseAsync(_cfg.ServerBaseUrl, t, _cfg.NvrId, ids); return null; });
+        Retry<object?>(async t => { await _client.ReleaseAsync(_cfg.ServerBaseUrl, t, _cfg.NvrId, ids); return null; });
 
     public Task HeartbeatAsync(IEnumerable<long> ids) =>
-        Retry<object?>(async t => { await _c.HeartbeatAsync(_cfg.ServerBaseUrl, t, _cfg.NvrId, ids); return null; });
+        Retry<object?>(async t => { await _client.HeartbeatAsync(_cfg.ServerBaseUrl, t, _cfg.NvrId, ids); return null; });
 }
